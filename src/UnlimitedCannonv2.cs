@@ -272,7 +272,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
 			// Get FireTags
 			foreach(FireTag fireTag in FindObjectsOfType(typeof(FireTag)))
 			{
-				if(fireTag.shootCode == null) continue;
+				if(fireTag.shootCode != at) continue;
 				
 				// Replace FireTag with cloned FireTag of the replaced Arrow Turret
 				Component p_fireTag = fireTag.transform.gameObject.AddComponent(pFireTag);
@@ -313,7 +313,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
 			// Get FireTags
 			foreach(FireTag fireTag in FindObjectsOfType(typeof(FireTag)))
 			{
-				if(fireTag.shrapnelCannonCode == null) continue;
+				if(fireTag.shrapnelCannonCode != sc) continue;
 				
 				// Replace FireTag with cloned FireTag of the replaced Shrapnel Cannon
 				Component p_fireTag = fireTag.transform.gameObject.AddComponent(pFireTag);
