@@ -1,5 +1,5 @@
 // Stand-in for the game's blocks, which are not here: a shot is counted, not spawned. The mod
-// cuts fixed runs out of Gun.Barrel.Fire and Fuse.Burn.Light: the one-shot checks stand on them.
+// cuts fixed runs out of Fire and Light, where the one-shot checks stand.
 using System.Collections;
 using UnityEngine;
 
@@ -93,7 +93,6 @@ public class FireTag : MonoBehaviour
 	{
 		public class Burn
 		{
-			// Burns on its block's fire (FireController) and fires its cannon.
 			public static void Light(FireTag tag)
 			{
 				if (!AddPiece.isSimulating)

@@ -22,7 +22,6 @@ namespace UnityEngine
 			return live.Where(type.IsInstanceOfType).ToArray();
 		}
 
-		// At the end of the frame, as the engine does.
 		public static void Destroy(Object obj)
 		{
 			destroyed.Add(obj);

@@ -131,7 +131,10 @@ public class UnlimitedCannonTests
 	public void EachFuseFiresOnlyItsOwnCannon()
 	{
 		GameObject other = Block();
+		foreach (GameObject block in new[] { new GameObject(), new GameObject() })
+			(block.AddComponent<FireTag>().shrapnelCannonCode = block.AddComponent<ShrapnelCannon>()).blockInfoCode = block.AddComponent<MyBlockInfo>();
 		Load();
+		Assert.Equal(4, Object.FindObjectsOfType(pFireTag).Length);
 		AddPiece.isSimulating = true;
 		cannon.SendMessage("OnTriggerEnter", Body(true));
 		Assert.Equal(1, Field(cannon, "shots"));
