@@ -160,7 +160,7 @@ public static class InjectionHelper
 		}
 	}
 
-	public static void ReplaceMethohdTokens(TypeHelper th)
+	public static void ReplaceMethodTokens(TypeHelper th)
 	{
 		foreach (TypeHelper t in Tree(th))
 		{

@@ -201,7 +201,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
         // Populate Methods in all Types
         foreach (TypeHelper th in asmHelper.typeHelpers) PopulateMethods(th);
         // Replace all Tokens of all Methods in all Types
-        foreach (TypeHelper th in asmHelper.typeHelpers) ReplaceMethohdTokens(th);
+        foreach (TypeHelper th in asmHelper.typeHelpers) ReplaceMethodTokens(th);
 		
         // Indices 0, 1 and 2 assume the clone order of the CloneType calls above: ArrowTurret,
         // ShrapnelCannon, FireTag.
