@@ -232,7 +232,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
         	declaringTypeHelper = com,
             mainMethod = typeof(UnlimitedCannonv2).GetMethod("_CustomTrigger"),
             Instructions = Parse(typeof(UnlimitedCannonv2).GetMethod("_CustomTrigger").GetMethodBody().GetILAsByteArray()),
-            methodBuilder = com.typeBuilder.DefineMethod("OnTriggerEnter", MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.Virtual, null, new Type[]{ typeof(Collider) })
+            methodBuilder = com.typeBuilder.DefineMethod("OnTriggerEnter", MethodAttributes.Public | MethodAttributes.Virtual, null, new Type[]{ typeof(Collider) })
         });
         
         // Emit CIL code for clone types
