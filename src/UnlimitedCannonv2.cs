@@ -47,7 +47,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
 			{
 				repeatInterval = GUI.HorizontalSlider(new Rect(90, 65, 100, 20), repeatInterval, 0, 1);
 				GUI.Label(new Rect(200, 60, 40, 20), repeatInterval.ToString());
-				timey = repeatInterval;
+				timer = repeatInterval;
 			}
 			
 			GUI.DragWindow();
@@ -59,13 +59,13 @@ public class UnlimitedCannonv2 : MonoBehaviour
 			// fps, a shot fires about every 16 frames. At 0 it fires every frame.
 			if(AddPiece.isSimulating && toggleRepeat)
 			{
-				timey -= Time.deltaTime;
-				if(timey < 0)
+				timer -= Time.deltaTime;
+				if(timer < 0)
 				{
 					// Shoot returns an IEnumerator, so it has to run as a coroutine. Started here,
 					// it belongs to this component rather than to the cannon.
 					StartCoroutine((IEnumerator)pArrowTurret.GetMethod("Shoot").Invoke(arrowTurret, null));
-					timey = repeatInterval;
+					timer = repeatInterval;
 				}
 			}
 		}
@@ -77,7 +77,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
 		Rect window = new Rect(10, 100, 245, 90);
 		public bool toggleRepeat;
 		public float repeatInterval;
-		public float timey;
+		public float timer;
 	}
 	
 	public class SCProperties : MonoBehaviour
@@ -108,7 +108,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
 			{
 				repeatInterval = GUI.HorizontalSlider(new Rect(90, 45, 100, 20), repeatInterval, 0, 1);
 				GUI.Label(new Rect(200, 40, 40, 20), repeatInterval.ToString());
-				timey = repeatInterval;
+				timer = repeatInterval;
 			}
 			
 			GUI.DragWindow();
@@ -118,11 +118,11 @@ public class UnlimitedCannonv2 : MonoBehaviour
 		{
 			if(AddPiece.isSimulating && toggleRepeat)
 			{
-				timey -= Time.deltaTime;
-				if(timey < 0)
+				timer -= Time.deltaTime;
+				if(timer < 0)
 				{
 					StartCoroutine((IEnumerator)pShrapnelCannon.GetMethod("Shoot").Invoke(shrapnelCannon, null));
-					timey = repeatInterval;
+					timer = repeatInterval;
 				}
 			}
 		}
@@ -130,7 +130,7 @@ public class UnlimitedCannonv2 : MonoBehaviour
 		Rect window = new Rect(10, 100, 245, 70);
 		public bool toggleRepeat;
 		public float repeatInterval;
-		public float timey;
+		public float timer;
 	}
 	
     /// <summary>
